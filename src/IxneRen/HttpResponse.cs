@@ -234,8 +234,9 @@ namespace IxneRen
         }
 
         /// <summary>
-        /// Entries with an empty key or null value are skipped. Content-Type and User-Agent must go
-        /// through their properties, since HttpWebRequest rejects them in the Headers collection.
+        /// Entries with an empty key or null value are skipped. Content-Type, User-Agent, Accept and
+        /// Referer must go through their properties, since HttpWebRequest rejects them in the Headers
+        /// collection.
         /// </summary>
         private static void ApplyHeaders(HttpWebRequest request, IDictionary<string, string> headers)
         {
@@ -258,6 +259,14 @@ namespace IxneRen
                 else if (string.Equals(kv.Key, "User-Agent", StringComparison.OrdinalIgnoreCase))
                 {
                     request.UserAgent = kv.Value;
+                }
+                else if (string.Equals(kv.Key, "Accept", StringComparison.OrdinalIgnoreCase))
+                {
+                    request.Accept = kv.Value;
+                }
+                else if (string.Equals(kv.Key, "Referer", StringComparison.OrdinalIgnoreCase))
+                {
+                    request.Referer = kv.Value;
                 }
                 else
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -26,6 +27,7 @@ namespace InstallerBIHelper.Tests
 
         private readonly HttpListener listener = new HttpListener();
         private readonly List<Dictionary<string, object>> received = new List<Dictionary<string, object>>();
+        private NameValueCollection lastHeaders;
 
         public ProgramTests()
         {
@@ -151,6 +153,20 @@ namespace InstallerBIHelper.Tests
             Assert.Equal(expected, EpBiEventData.ParsePcAdIdFromSetupFileName(name));
         }
 
+        [Fact]
+        public void PostSendsRestrictedHeadersSuchAsAcceptAndReferer()
+        {
+            var headers = new Dictionary<string, string> { ["Accept"] = "application/json", ["Referer"] = "http://ref/", ["X-Id"] = "7" };
+            using (var response = HttpResponse.sendPost(EpBiConfig.ServerUrl, new Dictionary<string, object> { ["data"] = "{}" }, 5000, headers))
+            {
+                Assert.Equal(HttpStatusCode.OK, response?.StatusCode);
+            }
+
+            Assert.Equal("application/json", lastHeaders["Accept"]);
+            Assert.Equal("http://ref/", lastHeaders["Referer"]);
+            Assert.Equal("7", lastHeaders["X-Id"]);
+        }
+
         private static int Run(params string[] args)
         {
             return (int)typeof(EpBiConfig).Assembly.EntryPoint.Invoke(null, new object[] { args });
@@ -185,6 +201,7 @@ namespace InstallerBIHelper.Tests
                 while (true)
                 {
                     var context = listener.GetContext();
+                    lastHeaders = context.Request.Headers;
                     using (var reader = new StreamReader(context.Request.InputStream))
                     {
                         string body = reader.ReadToEnd();
